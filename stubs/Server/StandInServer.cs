@@ -37,12 +37,6 @@ namespace StandIn
             Task.Run(AcceptHttp);
         }
 
-        public void Stop()
-        {
-            _tcp.Stop();
-            _http.Abort();
-        }
-
         async Task AcceptTcp()
         {
             while (true)
