@@ -19,6 +19,7 @@ namespace CyleNia.ServerConnection.Tests
     /// </summary>
     static class Harness
     {
+        public static readonly TimeSpan PATIENCE = TimeSpan.FromSeconds(20);
         public static readonly int TcpPort = FreePort();
         public static readonly int HttpPort = FreePort();
         public static string ReadUrl => "http://127.0.0.1:" + HttpPort + "/Read.php";
@@ -64,7 +65,7 @@ namespace CyleNia.ServerConnection.Tests
 
         public static T Wait<T>(Task<T> task)
         {
-            Assert.True(task.Wait(TimeSpan.FromSeconds(20)), "no answer came");
+            Assert.True(task.Wait(PATIENCE), "no answer came");
             return task.Result;
         }
     }

@@ -15,8 +15,6 @@ namespace CyleNia.ServerConnection.Tests
     /// </summary>
     public class JobsTests
     {
-        static readonly TimeSpan PATIENCE = TimeSpan.FromSeconds(20);
-
         [Fact]
         public void StreamingRequestGetsEveryReplyThenNullWhenTheConnectionGoes()
         {
