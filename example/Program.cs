@@ -27,11 +27,13 @@ namespace Example
 
     static class Program
     {
+        const string Usage = "usage: tcp|http|ws ADDRESS [--socks HOST:PORT] [--socks-version 4|5] key=value...";
+
         static int Main(string[] args)
         {
             if (args.Length < 2)
             {
-                Console.WriteLine("usage: tcp|http|ws ADDRESS [--socks HOST:PORT] [--socks-version 4|5] key=value...");
+                Console.WriteLine(Usage);
                 return 2;
             }
             var pairs = new List<object>();
@@ -66,10 +68,17 @@ namespace Example
             {
                 factory = new WebSocketConnectionFactory(args[1]);
             }
+            // CreateMessage gives null for an odd number of items: an argument without "=".
+            Dictionary<string, byte[]> message = TalkWithServer.CreateMessage(pairs.ToArray());
+            if (message == null)
+            {
+                Console.WriteLine(Usage);
+                return 2;
+            }
             var talkWithServer = new TalkWithServer(factory, new Listener());
             talkWithServer.Connect();
             var replied = new ManualResetEventSlim();
-            talkWithServer.SendMessage(TalkWithServer.CreateMessage(pairs.ToArray()), (body, clientId) =>
+            talkWithServer.SendMessage(message, (body, clientId) =>
             {
                 Console.WriteLine(body == null ? "No reply came." : "Reply:\n" + TalkWithServer.BytesToStr(body));
                 replied.Set();

@@ -1,6 +1,6 @@
 // The stand-in for the server that the library talks to, which can't be had here.  It is started
 // as `dotnet run --project stubs/Server -- TCP_PORT HTTP_PORT`, binds 127.0.0.1 only and runs until
-// it is stopped.  shared/STAND-IN.md gives the protocol; StandInServer.cs does the work.
+// it is stopped.  StandInServer.cs does the work.
 using System;
 using System.Threading;
 

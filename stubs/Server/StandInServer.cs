@@ -1,5 +1,5 @@
 // The stand-in for the server that the library talks to, which can't be had here: it speaks the
-// protocol of shared/STAND-IN.md over TCP, HTTP and WebSocket on 127.0.0.1 and computes every reply
+// library's protocol over TCP, HTTP and WebSocket on 127.0.0.1 and computes every reply
 // from the request it got.  Tests start it in-process; Program.cs starts it from the command line.
 using System;
 using System.Collections.Concurrent;
