@@ -172,7 +172,8 @@ namespace CyleNia.ServerConnection
                 // same time.
                 request.ServicePoint.MaxIdleTime = 0;
                 request.ServicePoint.ConnectionLimit = 20;
-                var stream = request.GetResponse().GetResponseStream();
+                using var response = request.GetResponse();
+                using var stream = response.GetResponseStream();
 
                 var buffer = new byte[2048];
                 int currentBufferPosition = 0;

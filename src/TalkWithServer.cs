@@ -834,7 +834,12 @@ namespace CyleNia.ServerConnection
         }
         public void OnConnected(IConnection connection)
         {
-            _status = Status.scsConnected;
+            lock (_lock)
+            {
+                // A Disconnect that came first stays final.
+                if (null != _outstandingRequests)
+                    _status = Status.scsConnected;
+            }
         }
         public void OnError(Exception ex)
         {

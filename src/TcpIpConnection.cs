@@ -148,14 +148,18 @@ namespace CyleNia.ServerConnection
                         try
                         {
                             // ObjectDisposedException is ignored in case the socket was already
-                            // disposed elsewhere.
+                            // disposed elsewhere, and SocketException in case the peer already
+                            // reset the connection.
                             s.Shutdown(SocketShutdown.Both);
                         }
                         catch (ObjectDisposedException)
                         {
                         }
-                        s.Close();
+                        catch (SocketException)
+                        {
+                        }
                     }
+                    s.Close();
                 }
                 // The status is set even when there was no socket, so StartSend discards anything
                 // queued from now on.
@@ -193,19 +197,19 @@ namespace CyleNia.ServerConnection
             try
             {
                 // A literal address is used directly; only a host name goes to DNS, and the first
-                // returned address is used.
+                // returned IPv4 address is used, because the sockets are IPv4 only.
                 if (IPAddress.TryParse(ipString, out IPAddress ipAddress))
                 {
                     return ipAddress;
                 }
                 else // resolve this host name
                 {
-                    return Dns.GetHostEntry(ipString).AddressList[0];
+                    return Array.Find(Dns.GetHostEntry(ipString).AddressList, a => a.AddressFamily == AddressFamily.InterNetwork);
                 }
             }
             catch
             {
-                return Dns.GetHostEntry(ipString).AddressList[0];
+                return Array.Find(Dns.GetHostEntry(ipString).AddressList, a => a.AddressFamily == AddressFamily.InterNetwork);
             }
         }
         private void ConnectImpl(object unused)
@@ -223,6 +227,7 @@ namespace CyleNia.ServerConnection
             {
                 // A null socket marks the failure for the check below; OnError is reported first
                 // and OnClosed follows through Disconnect.
+                s?.Close();
                 s = null;
                 _lastError = ex.ToString();
                 _connectionCallbacks.OnError(ex);
@@ -234,6 +239,12 @@ namespace CyleNia.ServerConnection
             }
             lock(_sendQueue) // Protect _sendQueue, _s, and _status
             {
+                // A Disconnect during the connect has already reported OnClosed; it stays final.
+                if (Status.disconnected == _status)
+                {
+                    s.Close();
+                    return;
+                }
                 _s = s;
                 _status = Status.connected;
             }
@@ -398,7 +409,8 @@ namespace CyleNia.ServerConnection
                                 location += part.Length;
                             }
                             _sendQueue.Clear();
-                            // Cleared again only in AsyncSendCallback after EndSend.
+                            // Cleared again in AsyncSendCallback after EndSend, or below if
+                            // BeginSend throws.
                             _sendInProgress = true;
                             _s.BeginSend(combined, 0, combined.Length, SocketFlags.None, AsyncSendCallback, null);
                         }
@@ -408,6 +420,7 @@ namespace CyleNia.ServerConnection
                 {
                     // Count the failure; a background thread may have closed the socket.
                     _debugCount++;
+                    _sendInProgress = false;
                 }
             }
         }
@@ -437,7 +450,8 @@ namespace CyleNia.ServerConnection
             }
             catch
             {
-                // Just trap or ignore any errors.
+                // A failed send leaves the connection unusable.
+                Disconnect();
             }
         }
         private void StartListening()
@@ -462,8 +476,13 @@ namespace CyleNia.ServerConnection
             try
             {
                 Socket s = _s;
-                if ((null == s) || !s.Connected)
+                if (null == s)
                     return; // nothing to do
+                if (!s.Connected)
+                {
+                    Disconnect();
+                    return;
+                }
                 // Zero bytes means the server closed its side, which leads to Disconnect.
                 int n = s.EndReceive(ar);
                 if (n > 0)
@@ -485,9 +504,12 @@ namespace CyleNia.ServerConnection
                     Disconnect();
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                // Just trap or ignore any errors.
+                // A reset or other receive error ends the connection.
+                _lastError = ex.ToString();
+                _connectionCallbacks.OnError(ex);
+                Disconnect();
             }
         }
         /// <summary>

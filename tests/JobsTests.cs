@@ -2,6 +2,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using CyleNia.ServerConnection;
@@ -79,6 +81,18 @@ namespace CyleNia.ServerConnection.Tests
             var late = Ask(talkWithServer, null, "command", "late");
             Assert.True(late.IsCompleted);
             Assert.Null(late.Result.body);
+
+            // A reset instead of a close goes the same way.
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            var resetListener = new Listener();
+            talkWithServer = Connect(new TcpIpConnectionFactory("127.0.0.1", ((IPEndPoint)server.LocalEndpoint).Port), resetListener);
+            var reset = Ask(talkWithServer, null, "command", "reset");
+            using (Socket peer = server.AcceptSocket())
+                peer.LingerState = new LingerOption(true, 0);
+            server.Stop();
+            Assert.True(resetListener.Disconnected.Wait(PATIENCE));
+            Assert.Null(Wait(reset).body);
         }
 
         [Fact]
@@ -90,6 +104,33 @@ namespace CyleNia.ServerConnection.Tests
             talkWithServer.Disconnect();
             Assert.Null(Wait(pending).body);
             Assert.False(listener.Disconnected.IsSet);
+
+            // A disconnect while a SOCKS4 proxy holds the connect back stays a disconnect.
+            var proxy = new TcpListener(IPAddress.Loopback, 0);
+            proxy.Start();
+            TcpIpConnection.SocksAddress = "127.0.0.1";
+            TcpIpConnection.SocksPort = ((IPEndPoint)proxy.LocalEndpoint).Port.ToString();
+            TcpIpConnection.SetSocksVersion("4");
+            try
+            {
+                talkWithServer = ConnectTcp();
+                using (Socket client = proxy.AcceptSocket())
+                {
+                    client.ReceiveTimeout = (int)PATIENCE.TotalMilliseconds;
+                    client.Receive(new byte[64]);
+                    talkWithServer.Disconnect();
+                    client.Send(new byte[] { 0, 90, 0, 0, 0, 0, 0, 0 });
+                    Assert.Equal(0, client.Receive(new byte[64]));
+                }
+                Assert.Equal(TalkWithServer.Status.scsDisconnected, talkWithServer.GetStatus());
+            }
+            finally
+            {
+                TcpIpConnection.SocksAddress = null;
+                TcpIpConnection.SocksPort = null;
+                TcpIpConnection.SetSocksVersion("5");
+                proxy.Stop();
+            }
         }
 
         [Fact]
