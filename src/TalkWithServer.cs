@@ -837,7 +837,7 @@ namespace CyleNia.ServerConnection
             lock (_lock)
             {
                 // A Disconnect that came first stays final.
-                if (null != _outstandingRequests)
+                if (Status.scsDisconnected != _status)
                     _status = Status.scsConnected;
             }
         }
