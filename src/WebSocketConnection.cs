@@ -49,7 +49,7 @@ namespace CyleNia.ServerConnection
 
         private readonly ClientWebSocket ClientWebSocket = new ClientWebSocket();
         /// <summary>
-        /// How to cancel ClientWebSocket.  In the current version of the library we treat this ktind of like a 'running' variable.
+        /// How to cancel ClientWebSocket.  In the current version of the library we treat this kind of like a 'running' variable.
         /// </summary>
         private readonly CancellationTokenSource CancellationTokenSource = new CancellationTokenSource();
         /// <summary>
@@ -97,14 +97,12 @@ namespace CyleNia.ServerConnection
                         // bytes arrive over several OnRead calls.
                         var buffer = new byte[8000];
 
-                        var seg = new ArraySegment<byte>(buffer);
-                        var rcvRslt = await ClientWebSocket.ReceiveAsync(seg, CancellationTokenSource.Token).ConfigureAwait(false);
-                        var amt = rcvRslt.Count;
+                        var result = await ClientWebSocket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationTokenSource.Token).ConfigureAwait(false);
 
                         // Empty results, such as a close frame, are not passed to OnRead.
-                        if (amt >= 1)
+                        if (result.Count >= 1)
                         {
-                            options.ConnectionCallbacks.OnRead(buffer, amt, this);
+                            options.ConnectionCallbacks.OnRead(buffer, result.Count, this);
                         }
                     }
                 }
