@@ -296,14 +296,13 @@ namespace CyleNia.ServerConnection
                 {
                     // Create a brand new socket.
                     IPEndPoint ep = new IPEndPoint(MakeIPAddress(SocksAddress), int.Parse(SocksPort));
-                    Socket s = new ProxySocket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp)
+                    return new ProxySocket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp)
                     {
                         ProxyEndPoint = ep,
                         ProxyUser = SocksUsername ?? "",
                         ProxyPass = SocksPassword ?? "",
                         ProxyType = SocksVersion,
                     };
-                    return s;
                 }
             }
             catch
