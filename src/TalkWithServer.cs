@@ -547,9 +547,8 @@ namespace CyleNia.ServerConnection
                 {
                     callback(null, clientId);
                 }
-                catch (Exception e)
+                catch
                 {
-                    string msg = e.Message + e.StackTrace;
                 }
             }
         }
@@ -697,9 +696,8 @@ namespace CyleNia.ServerConnection
                 {
                     request.callback(body, request.clientId);
                 }
-                catch (Exception e)
+                catch
                 {
-                    string msg = e.StackTrace;
                 }
             }
         }
